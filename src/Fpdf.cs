@@ -23,6 +23,7 @@ internal sealed class Fpdf : IDisposable
     static Fpdf()
     {
         GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+        GlobalFontSettings.FallbackFontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
     }
 
     public int PageNo => doc.PageCount;
@@ -185,16 +186,16 @@ internal static class PdfInforme
         // of the page being drawn.
         N(p, new[] { "Valle Norte", "", "", "", "", "  Página N° " + p.PageNo },
             null, null, 5, 10, new[] { "L", "L", "L", "L", "L", "R" });
-        N(p, new[] { "Id Proceso :N°" + Str(m, "idCorto"), "", "", Str(m, "titulo1").Trim() },
+        N(p, new[] { "Id Proceso :N°" + Str(m, "folio"), "", "", Str(m, "titulo1").Trim() },
             null, null, 5, 10, new[] { "L", "L", "L", "R" });
         N(p, new[] { "", "", "", Str(m, "titulo2").Trim() }, null, null, 5, 10, new[] { "L", "L", "L", "R" });
         Titulo1(p, "INFORME DE FUMIGACIÓN CON BROMURO DE METILO");
-        Titulo1(p, Str(m, "tipo"));
+        Titulo1(p, Str(m, "tipoNombre"));
         Linea(p);
         N(p, new[] { titulo }, null, new[] { "B" }, 5, 10);
         Linea(p);
         N7(p, new[] { "Proceso:", "Sector:", "F/H Inicio", "F/H Informe" }, "B");
-        N7(p, new[] { Str(m, "tipo"), Str(m, "camara"), Str(m, "inicio"), Str(m, "informe") }, "");
+        N7(p, new[] { Str(m, "tipoNombre"), Str(m, "camaraNombre"), Str(m, "inicio"), Str(m, "final") }, "");
         N7(p, new[] { "Solicitud:" }, "B");
         Linea(p);
     }
@@ -213,10 +214,10 @@ internal static class PdfInforme
             return u.ValueKind != JsonValueKind.Object ? 0m : Num(u, "peso");
         }
 
-        // The injected amount is initial minus final scale weight, rounded to one decimal, e.g.
-        // 125.4 − 98.15 → 27.3 (rounding is banker's by default, so 27.25 → 27.2).
+        // The injected amount is initial minus final scale weight, rounded to one decimal away
+        // from zero as the report's totals are, e.g. 125.4 − 98.15 → 27.3.
         string Inyectado(int i, JsonElement iny) =>
-            Gr(Math.Round(PesoDec(P(iny, "pesoIni"), i) - PesoDec(P(iny, "pesoFin"), i), 1));
+            Gr(Math.Round(PesoDec(P(iny, "inyecciones"), i) - PesoDec(P(iny, "recuperaciones"), i), 1, MidpointRounding.AwayFromZero));
 
         string? Texto(string n, JsonElement iny)
         {
@@ -239,32 +240,32 @@ internal static class PdfInforme
             Cabecera(p, m, "1.- RECORD DE FRUTAS POR PALLET");
 
             // Concentraciones inicial y final
-            foreach (var (cs, db) in new[] { ("Con.ini:", "conIni"), ("Con.fin:", "conFin") })
+            foreach (var (cs, db) in new[] { ("Con.ini:", "rangoInicial"), ("Con.fin:", "rangoDosis") })
             {
                 var c = P(m, db);
                 if (c.ValueKind != JsonValueKind.Object)
                     N8(p, new[] { cs, "--" }, new[] { 8d, 15 }, B(""));
                 else
-                    N8(p, new[] { cs, Gr(Num(c, "dosis")) + "  (gr/m3)", "T.Min:", F1(Num(c, "tmin")) + "(°C)", "F/H:", Str(c, "fecha"), "Cant inyec:", Gr(Num(c, "kg")) + "(Kg)" },
+                    N8(p, new[] { cs, Gr(Num(c, "pct")) + "  (gr/m3)", "T.Min:", F1(Num(c, "temp")) + "(°C)", "F/H:", Str(c, "fecha"), "Cant inyec:", Gr(Num(c, "peso")) + "(Kg)" },
                         new[] { 8d, 15, 7, 15, 6, 21, 13, 15 }, new[] { "", "", "", "", "", "", "B", "" });
             }
             Linea(p);
 
-            var iny = P(m, "inyeccion");
+            var iny = P(m, "pesos");
             double[] parW = { 18, 15, 17, 15, 12, 21 };
             var stages = new[]
             {
-                ("INYECCIÓN", 0, 1, "inicioIny", "finIny", "total"),
-                ("Re-INYECCIÓN", 2, 3, "inicioRe", "finRe", "totalRe"),
+                ("INYECCIÓN", 0, 1, "inyeccion1", "reinyeccion1", "entradoCilindro"),
+                ("Re-INYECCIÓN", 2, 3, "inyeccion2", "reinyeccion2", "entradoRecuperacion"),
             };
             foreach (var (nombre, a, b, ki, kf, kt) in stages)
             {
                 N7(p, new[] { nombre }, "BU");
-                N8(p, new[] { "Peso Ini Bal. 1", Peso(P(iny, "pesoIni"), a) + " (Kg)",
-                    "Peso ini Bal.2", Peso(P(iny, "pesoIni"), b) + " (Kg)", "Inicio Iny.", Texto(ki, iny) ?? "--" },
+                N8(p, new[] { "Peso Ini Bal. 1", Peso(P(iny, "inyecciones"), a) + " (Kg)",
+                    "Peso ini Bal.2", Peso(P(iny, "inyecciones"), b) + " (Kg)", "Inicio Iny.", Texto(ki, iny) ?? "--" },
                     parW, B(""));
-                N8(p, new[] { "Peso Fin Bal. 1", Peso(P(iny, "pesoFin"), a) + " (Kg)",
-                    "Peso Fin Bal.2", Peso(P(iny, "pesoFin"), b) + " (Kg)", "Fin Iny.", Texto(kf, iny) ?? "--" },
+                N8(p, new[] { "Peso Fin Bal. 1", Peso(P(iny, "recuperaciones"), a) + " (Kg)",
+                    "Peso Fin Bal.2", Peso(P(iny, "recuperaciones"), b) + " (Kg)", "Fin Iny.", Texto(kf, iny) ?? "--" },
                     parW, B(""));
                 N8(p, new[] { "Inyec Bal. 1", Inyectado(a, iny) + " (Kg)", "Inyec bal.2", Inyectado(b, iny) + " (Kg)",
                     "Total Iny:", Gr(Num(iny, kt)) + " (Kg)" }, parW, new[] { "", "", "", "", "B", "" });
@@ -272,8 +273,8 @@ internal static class PdfInforme
             }
 
             N7(p, new[] { "TOTAL INYECTADO" }, "BU");
-            N8(p, new[] { "Inyeccion:", Gr(Num(iny, "total")) + " (kg)", "Reinyección:",
-                Gr(Num(iny, "totalRe")) + " (Kg)", "Total:", Gr(Num(iny, "granTotal")) + " (Kg)" },
+            N8(p, new[] { "Inyeccion:", Gr(Num(iny, "entradoCilindro")) + " (kg)", "Reinyección:",
+                Gr(Num(iny, "entradoRecuperacion")) + " (Kg)", "Total:", Gr(Num(iny, "entradoTotal")) + " (Kg)" },
                 new[] { 15d, 10, 15, 10, 15, 10 }, new[] { "B", "", "B", "", "B", "" });
             Linea(p);
 
@@ -283,8 +284,8 @@ internal static class PdfInforme
             var labTemp = new[] { "Amb:", "Ppa 1:", "Ppa 2:", "Ppa 3:", "Ppa 4:", "Ppa 5:" };
             int li = 0;
             // At most six readings have labels; a seventh would overrun labTemp and throw. A
-            // missing "insp" throws on EnumerateArray as well.
-            foreach (var t in P(m, "insp").EnumerateArray())
+            // missing "referenciales" throws on EnumerateArray as well.
+            foreach (var t in P(m, "referenciales").EnumerateArray())
             {
                 tp.Add(labTemp[li++]);
                 var v = P(t, "valor");
@@ -304,14 +305,14 @@ internal static class PdfInforme
             decimal ptot = 0, ctot = 0;
             // Only the first product is printed, and the totals equal its pallets and boxes; with
             // no product both totals are zero.
-            if (Str(dat, "producto1").Trim() != "")
+            if (Str(dat, "producto").Trim() != "")
             {
-                var pl = Num(dat, "pallets1");
-                var cj = Num(dat, "cajas1");
+                var pl = Num(dat, "pallets");
+                var cj = Num(dat, "cajas");
                 ptot = pl;
                 ctot = cj;
-                N8(p, new[] { Str(dat, "producto1"), Gr(pl), Gr(cj), Str(dat, "procedencia1"),
-                    Str(dat, "origen1"), Str(dat, "destino1") }, parP, B(""));
+                N8(p, new[] { Str(dat, "producto"), Gr(pl), Gr(cj), Str(dat, "procedencia"),
+                    Str(dat, "origen"), Str(dat, "destino") }, parP, B(""));
             }
             N8(p, new[] { "TOTALES:", Gr(ptot), Gr(ctot), "", "", "" }, parP,
                 new[] { "B", "", "", "", "", "" });
@@ -340,7 +341,7 @@ internal static class PdfInforme
             var hdr = new[] { "Fecha", "Hora", "P1", "P2", "P3", "P4", "P5", "P6", "P7", "P8", "P9", "P10", "P11", "P12", "P13", "P14", "P15", "A1", "A2", "Iny.", "Vent.", "Dum." };
             var hdr2 = new[] { "", "" }.Concat(Enumerable.Repeat("(°C)", 17)).Concat(new[] { "", "", "" }).ToArray();
             int cont = 300;
-            foreach (var lec in P(m, "lecturas").EnumerateArray())
+            foreach (var lec in P(m, "eventos").EnumerateArray())
             {
                 // The counter starts above the 35-row limit so the first reading opens a new page
                 // with its header; after that a fresh page is started every 35 readings.
@@ -352,8 +353,8 @@ internal static class PdfInforme
                     N20(p, hdr2, par, "");
                     cont = 0;
                 }
-                var f = new List<string> { Str(lec, "f"), Str(lec, "h") };
-                foreach (var t in P(lec, "temps").EnumerateArray())
+                var f = new List<string> { Str(lec, "fecha"), Str(lec, "hora") };
+                foreach (var t in P(lec, "analogo").EnumerateArray())
                 {
                     int v = t.GetInt32();
                     // 555 and -555 are sentinel readings shown as "---" and "NC"; other values are
@@ -366,12 +367,12 @@ internal static class PdfInforme
                 N20(p, f.ToArray(), par, "");
             }
             Linea(p);
-            N8(p, new[] { "Temperatura mínima del Proceso :", Str(m, "tminTexto") },
+            N8(p, new[] { "Temperatura mínima del Proceso :", Str(m, "eventosResumen") },
                 new[] { 40d, 60 }, new[] { "B", "" });
             Linea(p);
 
             // ----- Registro de concentraciones
-            int nConc = P(m, "nombresConc").GetArrayLength();
+            int nConc = P(m, "codigos").GetArrayLength();
             N7(p, new[] { "3.- REGISTRO DE CONCENTRACIONES" }, "B");
             Linea(p);
             string[] hc; double[] cw;
@@ -396,7 +397,7 @@ internal static class PdfInforme
             // The value columns are those between date/time and the two trailing columns for
             // responsible person and equipment.
             int nVal = hc.Length - 4;
-            foreach (var c in P(m, "conc").EnumerateArray())
+            foreach (var c in P(m, "mediciones").EnumerateArray())
             {
                 // Concentration rows break on vertical position rather than a row count: past 255
                 // mm a new page with the header is started.
@@ -405,11 +406,11 @@ internal static class PdfInforme
                     Cabecera(p, m, "3.- REGISTRO DE CONCENTRACIONES (cont.)");
                     Linea(p);
                 }
-                var f = new List<string> { Str(c, "f"), Str(c, "h") };
+                var f = new List<string> { Str(c, "fecha"), Str(c, "hora") };
                 var vals = P(c, "valores").EnumerateArray().Select(v => v.GetInt32()).ToList();
                 for (int vi = 0; vi < nVal; vi++)
                     f.Add(vi < vals.Count ? (vals[vi] == -555 ? "---" : vals[vi].ToString(Inv)) : "");
-                f.Add(Str(c, "responsable"));
+                f.Add(Str(c, "analist"));
                 f.Add(Str(c, "equipo"));
                 N8(p, f.ToArray(), cw, B(""));
             }
@@ -426,7 +427,7 @@ internal static class PdfInforme
             cont = 300;
             // With no alarms no alarm page is started and the signature blocks follow on the
             // current page.
-            foreach (var al in P(m, "alarmas").EnumerateArray())
+            foreach (var al in P(m, "log").EnumerateArray())
             {
                 if (++cont > 35)
                 {
@@ -435,7 +436,7 @@ internal static class PdfInforme
                     N8(p, new[] { "Fecha", "Hora", "Mensaje" }, parA, B("BBB"));
                     cont = 0;
                 }
-                N8(p, new[] { Str(al, "f"), Str(al, "h"), Str(al, "msg") }, parA, B(""));
+                N8(p, new[] { Str(al, "fecha"), Str(al, "hora"), Str(al, "tipo") }, parA, B(""));
             }
             Linea(p);
             Linea(p);

@@ -1,5 +1,7 @@
 using System.Net;
+using System.Text;
 using System.Text.Json;
+using PdfSharp.Pdf.IO;
 using Xunit;
 
 public class LecturaTests(Entorno e) : IClassFixture<Entorno>
@@ -59,6 +61,21 @@ public class LecturaTests(Entorno e) : IClassFixture<Entorno>
         var m1 = await e.Json("/api/procesos/1");
         Assert.Equal(12.5m, m1.GetProperty("rangoInicial").GetProperty("temp").GetDecimal());
         Assert.Equal(11.0m, m1.GetProperty("rangoDosis").GetProperty("temp").GetDecimal());
+    }
+
+    [Fact]
+    public async Task PdfDelInformeConSusSecciones()
+    {
+        var r = await e.Http.GetAsync("/api/procesos/1/pdf");
+        Assert.Equal("application/pdf", r.Content.Headers.ContentType!.MediaType);
+        var pdf = await r.Content.ReadAsByteArrayAsync();
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+        // La ficha, las temperaturas (eventos) y las alarmas (log) abren una página cada una.
+        using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
+        Assert.Equal(3, doc.PageCount);
+        r = await e.Http.GetAsync("/api/procesos/2/pdf?descargar=1");
+        Assert.Equal("informe_fumigacion_2.pdf", r.Content.Headers.ContentDisposition!.FileName);
+        Assert.Equal(HttpStatusCode.NotFound, (await e.Http.GetAsync("/api/procesos/99/pdf")).StatusCode);
     }
 
     [Fact]
