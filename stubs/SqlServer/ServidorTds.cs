@@ -155,14 +155,12 @@ public sealed class ServidorTds : IDisposable
         byte tipo = lr.ReadByte();
         switch (tipo)
         {
-            case 0x26: case 0x68: case 0x6D: // INTN, BITN, FLTN
+            case 0x26: // INTN
             {
                 lr.ReadByte();
                 int n = lr.ReadByte();
-                if (n == 0) return null;
                 var b = lr.ReadBytes(n);
-                return tipo == 0x6D ? (n == 8 ? BitConverter.ToDouble(b) : BitConverter.ToSingle(b))
-                    : n switch { 1 => b[0], 2 => BitConverter.ToInt16(b), 4 => BitConverter.ToInt32(b), _ => BitConverter.ToInt64(b) };
+                return n switch { 0 => null, 4 => BitConverter.ToInt32(b), _ => BitConverter.ToInt64(b) };
             }
             case 0x6C: // NUMERICN
             {
@@ -188,12 +186,6 @@ public sealed class ServidorTds : IDisposable
                 var t = new MemoryStream();
                 for (int n; (n = lr.ReadInt32()) != 0;) t.Write(lr.ReadBytes(n));
                 return Encoding.Unicode.GetString(t.ToArray());
-            }
-            case 0x63: // NTEXT
-            {
-                lr.ReadInt32(); lr.ReadBytes(5);
-                int n = lr.ReadInt32();
-                return n < 0 ? null : Encoding.Unicode.GetString(lr.ReadBytes(n));
             }
             default: throw new NotSupportedException($"Tipo TDS 0x{tipo:X2} no soportado por el stand-in");
         }
