@@ -168,6 +168,7 @@ static class Informe
             var candidatos = otroRango.Count > 0 ? otroRango : rangos.Where(h => L(h, "fecha") >= inifecha).ToList();
             // Never empty: rangos[0] always satisfies fecha >= inifecha.
             var h0 = candidatos[0];
+            tmin2 = 555;
             foreach (string a in Analogos) { int va = I(h0, a); if (va > -500 && va < tmin2) tmin2 = va; }
             // Inspector temperatures lower the minimum only when there is no change of range.
             // After a range change, only sensor readings at that change count.

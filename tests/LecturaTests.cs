@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using PdfSharp.Pdf.IO;
@@ -61,6 +62,10 @@ public class LecturaTests(Entorno e) : IClassFixture<Entorno>
         var m1 = await e.Json("/api/procesos/1");
         Assert.Equal(12.5m, m1.GetProperty("rangoInicial").GetProperty("temp").GetDecimal());
         Assert.Equal(11.0m, m1.GetProperty("rangoDosis").GetProperty("temp").GetDecimal());
+        // Tras el cambio de rango solo cuentan los sensores de ese momento: un inspector más frío no lo baja.
+        await e.Http.PutAsJsonAsync("/api/procesos/1/datos", new { tppa1 = 100 });
+        m1 = await e.Json("/api/procesos/1");
+        Assert.Equal((10.0m, 11.0m), (m1.GetProperty("rangoInicial").GetProperty("temp").GetDecimal(), m1.GetProperty("rangoDosis").GetProperty("temp").GetDecimal()));
     }
 
     [Fact]
