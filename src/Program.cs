@@ -35,6 +35,7 @@ foreach (string svr in servidores)
 }
 string auditPath = Path.Combine(app.Environment.ContentRootPath, "App_Data", "auditoria.log");
 Directory.CreateDirectory(Path.GetDirectoryName(auditPath)!);
+object auditLock = new();
 
 // Si la base no responde, que el aviso diga servidor y base en vez de reventar en blanco.
 app.Use(async (HttpContext ctx, Func<Task> next) =>
@@ -193,7 +194,7 @@ app.MapDelete("/api/historial/{id:long}", async (long id) =>
 
 void Audit(string tabla, long id, string campo, object? antes, object? despues)
 {
-    try { File.AppendAllText(auditPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\t{tabla}\t{id}\t{campo}\t{antes}\t=>\t{despues}{Environment.NewLine}"); }
+    try { lock (auditLock) File.AppendAllText(auditPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\t{tabla}\t{id}\t{campo}\t{antes}\t=>\t{despues}{Environment.NewLine}"); }
     catch (Exception ex) { Console.Error.WriteLine("AUDITORIA FALLÓ: " + ex.Message); }
 }
 
