@@ -33,7 +33,7 @@ static class Informe
     public static object CatalogoEventos()
     {
         var l = new List<object>();
-        void gf(int baseCode, string[] arr, string pref = "")
+        void Agregar(int baseCode, string[] arr, string pref = "")
         {
             // Index 0 is skipped, so codes start at base+1. For example, PendI[1] becomes 101.
             for (int i = 1; i < arr.Length; i++)
@@ -43,11 +43,11 @@ static class Informe
                 l.Add(new { eventid = baseCode + i, texto = char.ToUpper(t[0]) + t.Substring(1) });
             }
         }
-        gf(100, PendI);
-        gf(200, PendNr);
-        gf(1000, EfectosW);
-        gf(2000, EfectosE);
-        gf(3000, Efectos);
+        Agregar(100, PendI);
+        Agregar(200, PendNr);
+        Agregar(1000, EfectosW);
+        Agregar(2000, EfectosE);
+        Agregar(3000, Efectos);
         return l;
     }
 
@@ -125,7 +125,7 @@ static class Informe
         // ---------- referenciales ----------
         var referenciales = new List<object>();
         // 555 means "no value". Readings are in tenths until refMin is divided by 10.
-        decimal refMin = 555; string refUrl = ""; int tmin = 555;
+        decimal refMin = 555; string refSensor = ""; int tmin = 555;
         foreach (var ins in Inspector)
         {
             int v = I(datos, ins);
@@ -136,7 +136,7 @@ static class Informe
             {
                 if (v < tmin) tmin = v;
                 // Drops the leading character of the column name: "tppa3" becomes "ppa3".
-                if (v < refMin) { refMin = v; refUrl = ins.Substring(1); }
+                if (v < refMin) { refMin = v; refSensor = ins.Substring(1); }
             }
         }
         // Converts tenths to °C. If nothing was entered, this yields 55.5.
@@ -145,7 +145,7 @@ static class Informe
         // ---------- rangos de dosis ----------
         var rangos = h.Where(h => I(h, "eventid") == 3003).ToList();
 
-        object rd2 = null; object rd3 = null;
+        object rangoInicial = null; object rangoDosis = null;
 
         // El porcentaje de inyección se toma del primer cambio a otro rango de dosis;
         // si no hubiera, del primero desde el inicio.
@@ -162,7 +162,7 @@ static class Informe
             long inifecha = L(rangos[0], "fecha");
             // Weight is ceil(pct × m² / 100) / 10. With pct 64 and 25 m², 64·25/100 = 16, so the
             // weight is 1.6. Temperatures are stored in tenths of a degree, so 123 means 12.3 °C.
-            rd2 = new { pct = p0, temp = (decimal)tmin2 / 10, fecha = FechaLarga(inifecha), peso = Math.Ceiling(p0 * reduccion / 100) / 10 };
+            rangoInicial = new { pct = p0, temp = (decimal)tmin2 / 10, fecha = FechaLarga(inifecha), peso = Math.Ceiling(p0 * reduccion / 100) / 10 };
 
             var otroRango = rangos.Where(h => I(h, "rangodosis") != rango0i).ToList();
             var candidatos = otroRango.Count > 0 ? otroRango : rangos.Where(h => L(h, "fecha") >= inifecha).ToList();
@@ -175,7 +175,7 @@ static class Informe
             if (tmin < tmin2 && otroRango.Count == 0) tmin2 = tmin;
             int rango1 = I(h0, "rangodosis");
             int pct = rango1 < dosis.Length ? dosis[rango1] : 0;
-            rd3 = new { pct, temp = (decimal)tmin2 / 10, fecha = FechaLarga(L(h0, "fecha")), peso = Math.Ceiling(pct * reduccion / 100) / 10 };
+            rangoDosis = new { pct, temp = (decimal)tmin2 / 10, fecha = FechaLarga(L(h0, "fecha")), peso = Math.Ceiling(pct * reduccion / 100) / 10 };
         }
 
         // ---------- pesos inyector ----------
@@ -253,7 +253,7 @@ static class Informe
         };
 
         // ---------- eventos ----------
-        var evs = new List<object>(); decimal minAmb = 5555; string evFechaMin = "", evHoraMin = "", evUrlMin = "";
+        var evs = new List<object>(); decimal minAmb = 5555; string evFechaMin = "", evHoraMin = "", evSensorMin = "";
         // Keeps events 22, 101, 104 and 122 plus every code of 1000 and above.
         foreach (var r in h.Where(r => { int v = I(r, "eventid"); return v is 22 or 101 or 104 or 122 || I(r, "eventid") >= 1000; }))
         {
@@ -264,7 +264,7 @@ static class Informe
                 anal.Add(a);
                 // 555 and −555 are sensor sentinels and are skipped. The first row holding the
                 // lowest value wins, because equal values do not replace it.
-                if (a != 555 && a != -555 && a / 10m < minAmb) { minAmb = a / 10m; evFechaMin = FechaCorta(L(r, "fecha")); evHoraMin = Hora(L(r, "fecha")); evUrlMin = Analogos[i]; }
+                if (a != 555 && a != -555 && a / 10m < minAmb) { minAmb = a / 10m; evFechaMin = FechaCorta(L(r, "fecha")); evHoraMin = Hora(L(r, "fecha")); evSensorMin = Analogos[i]; }
             }
             evs.Add(new
             {
@@ -282,7 +282,7 @@ static class Informe
         // The sensor minimum is reported only if it is at or below the inspector minimum and any
         // sensor reading was seen (5555 = none). Otherwise the inspector minimum at the process
         // start is used.
-        string eventosResumen = minAmb <= refMin && minAmb != 5555 ? $"{Gr(minAmb)} (°C) el : {evFechaMin} {evHoraMin}    en el sensor {evUrlMin}" : $"{Gr(refMin)} (°C) el : {FechaLarga(inicio)}  en el ingreso por insp. {refUrl}";
+        string eventosResumen = minAmb <= refMin && minAmb != 5555 ? $"{Gr(minAmb)} (°C) el : {evFechaMin} {evHoraMin}    en el sensor {evSensorMin}" : $"{Gr(refMin)} (°C) el : {FechaLarga(inicio)}  en el ingreso por insp. {refSensor}";
 
         // ---------- registro de mediciones CO2 ----------
         int nMed = I(cam, "mediciones_concentraciones");
@@ -379,7 +379,7 @@ static class Informe
             tipofumigacion = I(fum, "tipofumigacion"), tipoNombre = S(tipo, "nombreoficial"),
             inicio = inicio == 0 ? "" : FechaLarga(inicio), final = final == 0 ? "" : FechaLarga(final),
             // ---- conformidad de temperaturas (rangos) ----
-            rangoInicial = rd2, rangoDosis = rd3,
+            rangoInicial, rangoDosis,
             pesos, referenciales,
             datos = new
             {
