@@ -104,13 +104,13 @@ static class Informe
         if (derivada == 0) derivada = id;
 
         dynamic planta = Fila(await db.QuerySingleAsync("select * from fum_planta where id=1"));
-        dynamic cam = (object?)await db.QuerySingleOrDefaultAsync("select * from fum_camara where id=@c", new { c = I(fum, "camara") });
+        dynamic? cam = await db.QuerySingleOrDefaultAsync("select * from fum_camara where id=@c", new { c = I(fum, "camara") });
         // Missing rows become empty dictionaries, so every I/L/D/S read returns 0 or "".
         cam = cam is not null ? Fila(cam) : new System.Collections.Generic.Dictionary<string, object>();
-        dynamic tipo = (object?)await db.QuerySingleOrDefaultAsync("select * from fum_tipofumigacion where id=@t", new { t = I(fum, "tipofumigacion") });
+        dynamic? tipo = await db.QuerySingleOrDefaultAsync("select * from fum_tipofumigacion where id=@t", new { t = I(fum, "tipofumigacion") });
         tipo = tipo is not null ? Fila(tipo) : new System.Collections.Generic.Dictionary<string, object>();
         // datos ingresados por el inspector
-        dynamic datos = (object?)await db.QuerySingleOrDefaultAsync("select * from fum_fumigaciondatos where fumigacion=@id", new { id });
+        dynamic? datos = await db.QuerySingleOrDefaultAsync("select * from fum_fumigaciondatos where fumigacion=@id", new { id });
         datos = datos is not null ? Fila(datos) : new System.Collections.Generic.Dictionary<string, object>();
 
         // Ordering by fecha then id makes rows with the same second keep insertion order. The slot
@@ -255,7 +255,7 @@ static class Informe
         // ---------- eventos ----------
         var evs = new List<object>(); decimal minAmb = 5555; string evFechaMin = "", evHoraMin = "", evSensorMin = "";
         // Keeps events 22, 101, 104 and 122 plus every code of 1000 and above.
-        foreach (var r in h.Where(r => { int v = I(r, "eventid"); return v is 22 or 101 or 104 or 122 || I(r, "eventid") >= 1000; }))
+        foreach (var r in h.Where(r => { int v = I(r, "eventid"); return v is 22 or 101 or 104 or 122 || v >= 1000; }))
         {
             var anal = new List<int>();
             for (int i = 0; i < Analogos.Length; i++)
