@@ -162,10 +162,10 @@ internal static class PdfInforme
         p.Ln();
     }
 
-    private static void N7(Fpdf p, string[] d, string b) =>
+    private static void FilaUniforme(Fpdf p, string[] d, string b) =>
         N(p, d, null, Enumerable.Repeat(b, d.Length).ToArray(), 5, 10);
-    private static void N8(Fpdf p, string[] d, double[]? a, string[]? b) => N(p, d, a, b, 4, 10);
-    private static void N20(Fpdf p, string[] d, double[] a, string b) =>
+    private static void FilaDatos(Fpdf p, string[] d, double[]? a, string[]? b) => N(p, d, a, b, 4, 10);
+    private static void FilaChica(Fpdf p, string[] d, double[] a, string b) =>
         N(p, d, a, Enumerable.Repeat(b, d.Length).ToArray(), 3, 6);
 
     private static void Titulo1(Fpdf p, string t) { p.SetFont("BU", 10); p.Cell(Ancho, 5, t, "C"); p.Ln(); }
@@ -194,9 +194,9 @@ internal static class PdfInforme
         Linea(p);
         N(p, new[] { titulo }, null, new[] { "B" }, 5, 10);
         Linea(p);
-        N7(p, new[] { "Proceso:", "Sector:", "F/H Inicio", "F/H Informe" }, "B");
-        N7(p, new[] { Str(m, "tipoNombre"), Str(m, "camaraNombre"), Str(m, "inicio"), Str(m, "final") }, "");
-        N7(p, new[] { "Solicitud:" }, "B");
+        FilaUniforme(p, new[] { "Proceso:", "Sector:", "F/H Inicio", "F/H Informe" }, "B");
+        FilaUniforme(p, new[] { Str(m, "tipoNombre"), Str(m, "camaraNombre"), Str(m, "inicio"), Str(m, "final") }, "");
+        FilaUniforme(p, new[] { "Solicitud:" }, "B");
         Linea(p);
     }
 
@@ -240,13 +240,13 @@ internal static class PdfInforme
             Cabecera(p, m, "1.- RECORD DE FRUTAS POR PALLET");
 
             // Concentraciones inicial y final
-            foreach (var (cs, db) in new[] { ("Con.ini:", "rangoInicial"), ("Con.fin:", "rangoDosis") })
+            foreach (var (etiqueta, clave) in new[] { ("Con.ini:", "rangoInicial"), ("Con.fin:", "rangoDosis") })
             {
-                var c = P(m, db);
+                var c = P(m, clave);
                 if (c.ValueKind != JsonValueKind.Object)
-                    N8(p, new[] { cs, "--" }, new[] { 8d, 15 }, B(""));
+                    FilaDatos(p, new[] { etiqueta, "--" }, new[] { 8d, 15 }, B(""));
                 else
-                    N8(p, new[] { cs, Gr(Num(c, "pct")) + "  (gr/m3)", "T.Min:", F1(Num(c, "temp")) + "(°C)", "F/H:", Str(c, "fecha"), "Cant inyec:", Gr(Num(c, "peso")) + "(Kg)" },
+                    FilaDatos(p, new[] { etiqueta, Gr(Num(c, "pct")) + "  (gr/m3)", "T.Min:", F1(Num(c, "temp")) + "(°C)", "F/H:", Str(c, "fecha"), "Cant inyec:", Gr(Num(c, "peso")) + "(Kg)" },
                         new[] { 8d, 15, 7, 15, 6, 21, 13, 15 }, new[] { "", "", "", "", "", "", "B", "" });
             }
             Linea(p);
@@ -260,26 +260,26 @@ internal static class PdfInforme
             };
             foreach (var (nombre, a, b, ki, kf, kt) in stages)
             {
-                N7(p, new[] { nombre }, "BU");
-                N8(p, new[] { "Peso Ini Bal. 1", Peso(P(iny, "inyecciones"), a) + " (Kg)",
+                FilaUniforme(p, new[] { nombre }, "BU");
+                FilaDatos(p, new[] { "Peso Ini Bal. 1", Peso(P(iny, "inyecciones"), a) + " (Kg)",
                     "Peso ini Bal.2", Peso(P(iny, "inyecciones"), b) + " (Kg)", "Inicio Iny.", Texto(ki, iny) ?? "--" },
                     parW, B(""));
-                N8(p, new[] { "Peso Fin Bal. 1", Peso(P(iny, "recuperaciones"), a) + " (Kg)",
+                FilaDatos(p, new[] { "Peso Fin Bal. 1", Peso(P(iny, "recuperaciones"), a) + " (Kg)",
                     "Peso Fin Bal.2", Peso(P(iny, "recuperaciones"), b) + " (Kg)", "Fin Iny.", Texto(kf, iny) ?? "--" },
                     parW, B(""));
-                N8(p, new[] { "Inyec Bal. 1", Inyectado(a, iny) + " (Kg)", "Inyec bal.2", Inyectado(b, iny) + " (Kg)",
+                FilaDatos(p, new[] { "Inyec Bal. 1", Inyectado(a, iny) + " (Kg)", "Inyec bal.2", Inyectado(b, iny) + " (Kg)",
                     "Total Iny:", Gr(Num(iny, kt)) + " (Kg)" }, parW, new[] { "", "", "", "", "B", "" });
                 Linea(p);
             }
 
-            N7(p, new[] { "TOTAL INYECTADO" }, "BU");
-            N8(p, new[] { "Inyeccion:", Gr(Num(iny, "entradoCilindro")) + " (kg)", "Reinyección:",
+            FilaUniforme(p, new[] { "TOTAL INYECTADO" }, "BU");
+            FilaDatos(p, new[] { "Inyeccion:", Gr(Num(iny, "entradoCilindro")) + " (kg)", "Reinyección:",
                 Gr(Num(iny, "entradoRecuperacion")) + " (Kg)", "Total:", Gr(Num(iny, "entradoTotal")) + " (Kg)" },
                 new[] { 15d, 10, 15, 10, 15, 10 }, new[] { "B", "", "B", "", "B", "" });
             Linea(p);
 
             // Temperaturas iniciales
-            N7(p, new[] { "TEMPERATURAS INICIALES" }, "BU");
+            FilaUniforme(p, new[] { "TEMPERATURAS INICIALES" }, "BU");
             var tp = new List<string> { "Ingresadas por insp:" };
             var labTemp = new[] { "Amb:", "Ppa 1:", "Ppa 2:", "Ppa 3:", "Ppa 4:", "Ppa 5:" };
             int li = 0;
@@ -293,14 +293,14 @@ internal static class PdfInforme
                 // prints "NR".
                 tp.Add(v.ValueKind == JsonValueKind.Number ? F1(v.GetDecimal() / 10) + "(°C)" : "NR");
             }
-            N8(p, tp.ToArray(), new[] { 18d, 6, 7, 6, 7, 6, 7, 6, 7, 6, 7, 6, 7 },
+            FilaDatos(p, tp.ToArray(), new[] { 18d, 6, 7, 6, 7, 6, 7, 6, 7, 6, 7, 6, 7 },
                 new[] { "B", "B", "", "B", "", "B", "", "B", "", "B", "", "B", "" });
             Linea(p);
 
             var dat = P(m, "datos");
-            N7(p, new[] { "DETALLE DE PRODUCTOS" }, "BU");
+            FilaUniforme(p, new[] { "DETALLE DE PRODUCTOS" }, "BU");
             double[] parP = { 14, 10, 10, 24, 21, 21 };
-            N8(p, new[] { "Producto", "#Pallets", "#Cajas", "Procedencia", "Origen", "Destino" }, parP, B(""));
+            FilaDatos(p, new[] { "Producto", "#Pallets", "#Cajas", "Procedencia", "Origen", "Destino" }, parP, B(""));
             Linea(p);
             decimal ptot = 0, ctot = 0;
             // Only the first product is printed, and the totals equal its pallets and boxes; with
@@ -311,26 +311,26 @@ internal static class PdfInforme
                 var cj = Num(dat, "cajas");
                 ptot = pl;
                 ctot = cj;
-                N8(p, new[] { Str(dat, "producto"), Gr(pl), Gr(cj), Str(dat, "procedencia"),
+                FilaDatos(p, new[] { Str(dat, "producto"), Gr(pl), Gr(cj), Str(dat, "procedencia"),
                     Str(dat, "origen"), Str(dat, "destino") }, parP, B(""));
             }
-            N8(p, new[] { "TOTALES:", Gr(ptot), Gr(ctot), "", "", "" }, parP,
+            FilaDatos(p, new[] { "TOTALES:", Gr(ptot), Gr(ctot), "", "", "" }, parP,
                 new[] { "B", "", "", "", "", "" });
             Linea(p);
 
-            N7(p, new[] { "CERTIFICADOS" }, "BU");
+            FilaUniforme(p, new[] { "CERTIFICADOS" }, "BU");
             double[] parC = { 25, 15, 5, 15 };
-            N8(p, new[] { "Cert. correlativo #:", Str(dat, "certificado1_ini"), "al", Str(dat, "certificado1_fin") },
+            FilaDatos(p, new[] { "Cert. correlativo #:", Str(dat, "certificado1_ini"), "al", Str(dat, "certificado1_fin") },
                 parC, B(""));
             if (Str(dat, "certificado2_ini").Trim() != "")
-                N8(p, new[] { "Cert. correlativo #:", Str(dat, "certificado2_ini").Trim(), "al",
+                FilaDatos(p, new[] { "Cert. correlativo #:", Str(dat, "certificado2_ini").Trim(), "al",
                     Str(dat, "certificado2_fin").Trim() }, parC, B(""));
             Linea(p);
-            N8(p, new[] { "INSPECTOR:", Str(dat, "inspector"), "OPERADOR :", Str(dat, "operador") },
+            FilaDatos(p, new[] { "INSPECTOR:", Str(dat, "inspector"), "OPERADOR :", Str(dat, "operador") },
                 new[] { 15d, 25, 15, 25 }, new[] { "B", "", "B", "" });
             Linea(p);
 
-            N7(p, new[] { "OBSERVACIONES" }, "BU");
+            FilaUniforme(p, new[] { "OBSERVACIONES" }, "BU");
             // A centred run of spaces in bold-underline style draws a blank underlined line for
             // handwritten notes.
             Titulo1(p, new string(' ', 91));
@@ -349,8 +349,8 @@ internal static class PdfInforme
                 {
                     Cabecera(p, m, "2.- TEMPERATURAS Y EVENTOS");
                     Linea(p);
-                    N20(p, hdr, par, "B");
-                    N20(p, hdr2, par, "");
+                    FilaChica(p, hdr, par, "B");
+                    FilaChica(p, hdr2, par, "");
                     cont = 0;
                 }
                 var f = new List<string> { Str(lec, "fecha"), Str(lec, "hora") };
@@ -364,16 +364,16 @@ internal static class PdfInforme
                 f.Add(Str(lec, "valvula"));
                 f.Add(Str(lec, "ventilador"));
                 f.Add(Str(lec, "dumper"));
-                N20(p, f.ToArray(), par, "");
+                FilaChica(p, f.ToArray(), par, "");
             }
             Linea(p);
-            N8(p, new[] { "Temperatura mínima del Proceso :", Str(m, "eventosResumen") },
+            FilaDatos(p, new[] { "Temperatura mínima del Proceso :", Str(m, "eventosResumen") },
                 new[] { 40d, 60 }, new[] { "B", "" });
             Linea(p);
 
             // ----- Registro de concentraciones
             int nConc = P(m, "codigos").GetArrayLength();
-            N7(p, new[] { "3.- REGISTRO DE CONCENTRACIONES" }, "B");
+            FilaUniforme(p, new[] { "3.- REGISTRO DE CONCENTRACIONES" }, "B");
             Linea(p);
             string[] hc; double[] cw;
             // Three or four concentration names pick a narrower set of columns; any other count,
@@ -393,7 +393,7 @@ internal static class PdfInforme
                 hc = new[] { "Fecha", "Hora", "Pta.", "Med.", "Fdo.", "Int.Pta.", "Int.Fdo.", "Extra", "Reg.", "Equ." };
                 cw = new[] { 10d, 9, 9, 9, 9, 9, 9, 9, 10, 10 };
             }
-            N8(p, hc, cw, Enumerable.Repeat("B", hc.Length).ToArray());
+            FilaDatos(p, hc, cw, Enumerable.Repeat("B", hc.Length).ToArray());
             // The value columns are those between date/time and the two trailing columns for
             // responsible person and equipment.
             int nVal = hc.Length - 4;
@@ -412,7 +412,7 @@ internal static class PdfInforme
                     f.Add(vi < vals.Count ? (vals[vi] == -555 ? "---" : vals[vi].ToString(Inv)) : "");
                 f.Add(Str(c, "analist"));
                 f.Add(Str(c, "equipo"));
-                N8(p, f.ToArray(), cw, B(""));
+                FilaDatos(p, f.ToArray(), cw, B(""));
             }
             Linea(p);
             Linea(p);
@@ -433,10 +433,10 @@ internal static class PdfInforme
                 {
                     Cabecera(p, m, "4.- ALARMAS EMITIDAS DURANTE EL PROCESO");
                     Linea(p);
-                    N8(p, new[] { "Fecha", "Hora", "Mensaje" }, parA, B("BBB"));
+                    FilaDatos(p, new[] { "Fecha", "Hora", "Mensaje" }, parA, B("BBB"));
                     cont = 0;
                 }
-                N8(p, new[] { Str(al, "fecha"), Str(al, "hora"), Str(al, "tipo") }, parA, B(""));
+                FilaDatos(p, new[] { Str(al, "fecha"), Str(al, "hora"), Str(al, "tipo") }, parA, B(""));
             }
             Linea(p);
             Linea(p);
@@ -444,8 +444,8 @@ internal static class PdfInforme
             Linea(p);
             Titulo1(p, new string(' ', 69));
             Titulo1(p, "FIRMA INSPECTOR");
-            N7(p, new[] { new string(' ', 69), "", new string(' ', 69) }, "U");
-            N7(p, new[] { "         TIMBRE VALIDACION                           ", "",
+            FilaUniforme(p, new[] { new string(' ', 69), "", new string(' ', 69) }, "U");
+            FilaUniforme(p, new[] { "         TIMBRE VALIDACION                           ", "",
                 "       FIRMA Y TIMBRE SUPERVISOR                          " }, "");
 
             return p.Save();
