@@ -26,8 +26,7 @@ foreach (string svr in servidores)
         using var probar = new SqlConnection(csb.ConnectionString);
         probar.Open();
         // Dapper solo pasa la cadena tal cual: se guarda con el servidor y base elegidos.
-        var csb2 = new SqlConnectionStringBuilder(cs) { DataSource = svr };
-        cs = csb2.ConnectionString;
+        cs = new SqlConnectionStringBuilder(cs) { DataSource = svr }.ConnectionString;
         Console.WriteLine("Conectado a SQL Server: " + svr + (svr == servidorConfigurado ? "" : "  (configurado: " + servidorConfigurado + ")"));
         break;
     }
@@ -70,11 +69,8 @@ app.MapGet("/api/procesos", async () =>
         left join fum_tipofumigacion t on t.id = f.tipofumigacion
         left join fum_fumigaciondatos d on d.fumigacion = f.id
         order by f.id desc");
-    return rows.Select(r => {
-        dynamic d = r;
-        return new { d.id, d.derivada_de, d.camara, d.camaraNombre, d.tipofumigacion, d.tipoNombre, d.estadofumigacion,
-            inicio = ADate((long?)d.inicio), fin = ADate((long?)d.fin), d.producto, d.inspector, d.operador };
-    });
+    return rows.Select(r => new { r.id, r.derivada_de, r.camara, r.camaraNombre, r.tipofumigacion, r.tipoNombre, r.estadofumigacion,
+            inicio = ADate((long?)r.inicio), fin = ADate((long?)r.fin), r.producto, r.inspector, r.operador });
 });
 
 app.MapGet("/api/catalogos", async () =>
@@ -98,7 +94,7 @@ app.MapGet("/api/procesos/{id:long}/pdf", async (long id, int? descargar) =>
     using var db = Db();
     object? informe = await Informe.Construir(db, id);
     if (informe is null) return Results.NotFound();
-    var json = System.Text.Json.JsonSerializer.SerializeToElement(informe);
+    var json = JsonSerializer.SerializeToElement(informe);
     byte[] pdf = PdfInforme.Generar(json);
     return descargar == 1
         ? Results.File(pdf, "application/pdf", $"informe_fumigacion_{id}.pdf")
@@ -188,7 +184,7 @@ app.MapDelete("/api/historial/{id:long}", async (long id) =>
     var antes = await db.QuerySingleOrDefaultAsync("select * from fum_historial where id=@id", new { id });
     if (antes is null) return Results.NotFound();
     await db.ExecuteAsync("delete from fum_historial where id=@id", new { id });
-    Audit("fum_historial", id, "DELETE", System.Text.Json.JsonSerializer.Serialize((IDictionary<string, object?>)antes), null);
+    Audit("fum_historial", id, "DELETE", JsonSerializer.Serialize((IDictionary<string, object?>)antes), null);
     return Results.Ok();
 });
 
